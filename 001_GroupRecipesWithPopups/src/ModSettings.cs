@@ -67,7 +67,7 @@ internal sealed class ModSettings
         // be added here before it can travel.
         switch (kind)
         {
-            case KnowledgeKind.Item:
+            case KnowledgeKind.Material:
                 return SyncItems.Value;
             case KnowledgeKind.Recipe:
             case KnowledgeKind.Piece:

@@ -6,7 +6,7 @@ internal enum ReceiveMode
     /// <summary>
     /// Only the names are shown; how each mode is handled is not visible in this file.
     /// </summary>
-    Live,
+    Normal,
     Bulk,
     CatchUp,
 }
