@@ -67,18 +67,17 @@ public sealed class Host
                     _objectDb.m_recipes.Add(_recipes[entry.Key]);
                     break;
                 case KnowledgeKind.Piece:
-                    var prefab = new GameObject(entry.Key);
-                    _pieces[entry.Key] = prefab.AddComponent<Piece>();
-                    _pieces[entry.Key].m_name = entry.Key;
-                    _pieces[entry.Key].m_icon = new Sprite { name = entry.Key + " icon" };
-                    _objectDb.m_items.Add(prefab);
+                    var piece = new GameObject(entry.Key).AddComponent<Piece>();
+                    piece.m_name = entry.Key;
+                    piece.m_icon = new Sprite { name = entry.Key + " icon" };
+                    _pieces[entry.Key] = piece;
+                    _objectDb.m_items.Add(piece.gameObject);
                     break;
                 case KnowledgeKind.Station:
-                    var stationPrefab = new GameObject(entry.Key);
-                    var station = stationPrefab.AddComponent<CraftingStation>();
+                    var station = new GameObject(entry.Key).AddComponent<CraftingStation>();
                     station.m_name = entry.Key;
                     station.m_icon = new Sprite { name = entry.Key + " icon" };
-                    _scene.m_prefabs.Add(stationPrefab);
+                    _scene.m_prefabs.Add(station.gameObject);
                     break;
             }
         }
