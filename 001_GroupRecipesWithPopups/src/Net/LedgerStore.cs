@@ -40,8 +40,8 @@ internal sealed class LedgerStore
                 Plugin.Log.LogWarning("Ledger file " + _file.Path + ": " + warning);
             }
 
-            // When the version is unsupported, only this warning is logged; the merge and append
-            // below still run.
+            // When the version is unsupported, only this warning is logged: the merge below still
+            // runs, but Load left the file read-only, so the append writes nothing to it.
             if (!result.IsSupported)
             {
                 Plugin.Log.LogWarning("Ledger file " + _file.Path + " has an unsupported version; it is left untouched and not used for persistence.");
