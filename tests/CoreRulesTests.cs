@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GroupRecipesWithPopups.Tests;
 
-/// <summary>The rules of 002_GroupRecipesWithPopupsCore that the jobs rest on.</summary>
+/// <summary>The rules of GroupRecipesWithPopups.Core that the jobs rest on.</summary>
 public sealed class CoreRulesTests
 {
     private static KnowledgeEntry Material(string key) => new KnowledgeEntry(KnowledgeKind.Material, key);
