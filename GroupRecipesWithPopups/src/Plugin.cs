@@ -4,11 +4,7 @@ using BepInEx.Logging;
 
 namespace GroupRecipesWithPopups;
 
-/// <summary>
-/// These literals must match the constants below, because an attribute argument cannot take the
-/// constants before they are declared.
-/// </summary>
-[BepInPlugin("renratra.GroupRecipesWithPopups", "GroupRecipes with Popups", "1.0.2")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public sealed class Plugin : BaseUnityPlugin
 {
     public const string PluginGuid = "renratra.GroupRecipesWithPopups";

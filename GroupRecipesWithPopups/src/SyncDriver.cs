@@ -179,7 +179,7 @@ internal sealed class SyncDriver : MonoBehaviour
                 // The HELLO carries an empty entry list with only FlagFinal set; the host uses it
                 // purely as a request to send the catch-up.
                 _rpc.InvokeRoutedRPC(SyncProtocol.RpcHello,
-                    SyncProtocol.Encode(new List<KnowledgeEntry>(), 0, 0, 2 /* FlagFinal */));
+                    SyncProtocol.Encode(new List<KnowledgeEntry>(), 0, 0, SyncProtocol.FlagFinal));
             }
         }
 

@@ -131,7 +131,7 @@ internal sealed class SyncClient
 
         // Normal mode allows an unlimited number of popups; only Bulk and CatchUp batches take
         // from the per-sender budget.
-        int budget = int.MaxValue;
+        int budget = PopupPlanner.Unlimited;
         if (!_settings.EnablePopups.Value)
         {
             budget = 0;

@@ -70,7 +70,7 @@ internal static class SyncProtocol
         entries = new List<KnowledgeEntry>();
         flags = 0;
         error = null;
-        if ((object)package == null)
+        if (package == null)
         {
             error = "package is null";
             return false;
