@@ -250,10 +250,7 @@ internal sealed class SyncDriver : MonoBehaviour
                 return;
             }
 
-            List<KnowledgeEntry> entries;
-            byte flags;
-            string error;
-            if (!SyncProtocol.TryDecode(package, out entries, out flags, out error))
+            if (!SyncProtocol.TryDecode(package, out List<KnowledgeEntry> entries, out byte flags, out string error))
             {
                 Plugin.WarnOnce(label + "-decode-" + error, label + ": ignoring bad package from " + sender + " (" + error + ")");
                 return;

@@ -149,13 +149,13 @@ internal sealed class VanillaUnlocker
         if (!_catalog.TryGetItem(entry.Key, out var item))
         {
             Plugin.WarnOnce("missing-item-" + entry.Key, $"Item '{entry.Key}' does not exist in this game; adding it to the known materials directly.");
-            var set = _bridge.TryWrite(player, entry);
-            if (set && showPopup)
+            var written = _bridge.TryWrite(player, entry);
+            if (written && showPopup)
             {
                 QueuePopup(null, "$msg_newmaterial", entry.Key);
             }
 
-            return set;
+            return written;
         }
 
         if (showPopup)
@@ -215,13 +215,13 @@ internal sealed class VanillaUnlocker
         if (piece == null)
         {
             Plugin.WarnOnce("missing-piece-" + entry.Key, $"Piece '{entry.Key}' does not exist in this game; adding it to the known recipes directly.");
-            var set = _bridge.TryWrite(player, entry);
-            if (set && showPopup)
+            var written = _bridge.TryWrite(player, entry);
+            if (written && showPopup)
             {
                 QueuePopup(null, "$msg_newpiece", entry.Key);
             }
 
-            return set;
+            return written;
         }
 
         if (!showPopup)
